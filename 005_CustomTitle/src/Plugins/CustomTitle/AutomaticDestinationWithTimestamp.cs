@@ -1,0 +1,25 @@
+using System;
+using JumpList.Automatic;
+
+namespace Plugins.CustomTitle;
+
+/// <summary>
+/// Immutable pairing of a recent-destination entry with a timestamp; both values are fixed at
+/// construction and never change.
+/// </summary>
+public class AutomaticDestinationWithTimestamp
+{
+	private readonly AutomaticDestination _automaticDestination;
+
+	private readonly DateTime _timestamp;
+
+	public AutomaticDestination AutomaticDestination => _automaticDestination;
+
+	public DateTime Timestamp => _timestamp;
+
+	public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
+	{
+		_automaticDestination = automaticDestination;
+		_timestamp = timestamp;
+	}
+}

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using Finkit.ManicTime.Shared.Logging;
+
+namespace Plugins.CustomTitle;
+
+/// <summary>
+/// Raises Changed when the title file is written, created, deleted or renamed, or when its folder
+/// is renamed away or back.
+/// </summary>
+public class CustomTitleFileWatcher
+{
+	private readonly object _syncRoot = new object();
+
+	public event EventHandler Changed = delegate
+	{
+	};
+
+	private FileSystemWatcher _fileWatcher;
+
+	private FileSystemWatcher _folderWatcher;
+
+	private readonly string _filePath;
+
+	private readonly string _fileName;
+
+	private readonly string _directory;
+
+	private readonly string _parentDirectory;
+
+	public CustomTitleFileWatcher(string path)
+	{
+		_filePath = path;
+		_fileName = Path.GetFileName(path);
+		_directory = Path.GetDirectoryName(path);
+		// Watching starts from the parent of the file's folder so that renames of the folder
+		// itself can be seen.
+		_parentDirectory = Path.GetDirectoryName(_directory);
+	}
+
+	public void Start()
+	{
+		lock (_syncRoot)
+		{
+			try
+			{
+				// Starting again first tears down any existing watchers, so repeated calls never
+				// leave duplicate handlers.
+				Stop();
+				_fileWatcher = new FileSystemWatcher(_parentDirectory, _fileName);
+				_fileWatcher.Changed += OnFil;
+				_fileWatcher.Created += OnFil;
+				_fileWatcher.Deleted += OnFil;
+				_fileWatcher.Renamed += OnFil;
+				// Subdirectories are included because the file lives one level below the watched
+				// root.
+				_fileWatcher.IncludeSubdirectories = true;
+				_fileWatcher.EnableRaisingEvents = true;
+				_folderWatcher = new FileSystemWatcher(_parentDirectory);
+				_folderWatcher.Renamed += OnMov;
+				_folderWatcher.IncludeSubdirectories = true;
+				_folderWatcher.EnableRaisingEvents = true;
+			}
+			catch (Exception ex)
+			{
+				// Failures, such as a missing parent folder, are logged and leave the watcher
+				// inactive rather than throwing.
+				ApplicationLog.WriteError(ex);
+			}
+		}
+	}
+
+	public void Stop()
+	{
+		lock (_syncRoot)
+		{
+			if (_fileWatcher != null)
+			{
+				_fileWatcher.EnableRaisingEvents = false;
+				_fileWatcher.Changed -= OnFil;
+				_fileWatcher.Created -= OnFil;
+				_fileWatcher.Deleted -= OnFil;
+				_fileWatcher.Renamed -= OnFil;
+				_fileWatcher.Dispose();
+				_fileWatcher = null;
+			}
+			if (_folderWatcher != null)
+			{
+				_folderWatcher.EnableRaisingEvents = false;
+				_folderWatcher.Renamed -= OnMov;
+				_folderWatcher.Dispose();
+				_folderWatcher = null;
+			}
+		}
+	}
+
+	private void OnFil(object sender, FileSystemEventArgs e)
+	{
+		lock (_syncRoot)
+		{
+			// The filter matches the name at any depth, so the full path is checked against the
+			// target; the null check drops events that arrive after Stop.
+			if (_fileWatcher != null && string.Compare(e.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0)
+			{
+				EmitChanged();
+			}
+		}
+	}
+
+	private void OnMov(object sender, RenamedEventArgs e)
+	{
+		// Fires when the folder is renamed away or back while the file exists inside, or when the
+		// file itself is renamed.
+		if ((string.Compare(e.OldFullPath, _directory, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName))) || (string.Compare(e.FullPath, _directory, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName))) || string.Compare(e.OldFullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0)
+		{
+			EmitChanged();
+		}
+	}
+
+	private void EmitChanged()
+	{
+		Changed(this, EventArgs.Empty);
+	}
+}

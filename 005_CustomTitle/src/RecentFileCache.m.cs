@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+
+/// <summary>
+/// Immutable two-value tuple with value equality; two pairs are equal when both members compare
+/// equal under the default comparers.
+/// </summary>
+internal sealed class Pair<T0, T1>
+{
+	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+	private readonly T0 _first;
+
+	[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+	private readonly T1 _second;
+
+	public T0 First => _first;
+
+	public T1 Second => _second;
+
+	[DebuggerHidden]
+	public Pair(T0 first, T1 second)
+	{
+		_first = first;
+		_second = second;
+	}
+
+	[DebuggerHidden]
+	public override bool Equals(object? obj)
+	{
+		// Reference-equal instances return true at once, without calling the member comparers.
+		if ((object)this != obj)
+		{
+			if (obj is Pair<T0, T1> pair && EqualityComparer<T0>.Default.Equals(_first, pair._first) && EqualityComparer<T1>.Default.Equals(_second, pair._second))
+			{
+				return true;
+			}
+			return false;
+		}
+		return true;
+	}
+
+	[DebuggerHidden]
+	public override int GetHashCode()
+	{
+		// Each member's hash is folded into a running value by multiplying by the same factor, so
+		// swapping the two members usually gives a different hash.
+		return (Constants.fz(2) * Constants.fz(3) + EqualityComparer<T0>.Default.GetHashCode(_first)) * Constants.fz(3) + EqualityComparer<T1>.Default.GetHashCode(_second);
+	}
+
+	[DebuggerHidden]
+	public override string ToString()
+	{
+		string format = Strings.GetString(29159);
+		// The array is larger than the number of members; only the slots filled here are used by
+		// the format string.
+		object[] array = new object[Constants.fz(4)];
+		object[] array2 = array;
+		int num = Constants.fz(0);
+		T0 val = _first;
+		// A null member stays null in the argument array, which string.Format renders as an empty
+		// string.
+		array2[num] = ((val == null) ? null : val.ToString());
+		object[] array3 = array;
+		int num2 = Constants.fz(1);
+		T1 val2 = _second;
+		array3[num2] = ((val2 == null) ? null : val2.ToString());
+		return string.Format(null, format, array);
+	}
+}
