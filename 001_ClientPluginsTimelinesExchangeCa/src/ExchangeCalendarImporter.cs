@@ -1,12 +1,12 @@
 using System.Collections.Concurrent;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using Exchange365WS;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
-using Oblatix.ManicTime.Shared.TimeProviders;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Shared.TimeProviders;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 

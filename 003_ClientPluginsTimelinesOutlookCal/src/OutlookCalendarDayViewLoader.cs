@@ -7,11 +7,9 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.Time;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Shared;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 

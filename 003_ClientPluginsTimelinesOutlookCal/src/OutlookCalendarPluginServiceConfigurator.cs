@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using ManicTime;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -11,6 +12,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // container's lifetime.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

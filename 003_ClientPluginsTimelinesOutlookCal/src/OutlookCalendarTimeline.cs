@@ -12,7 +12,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             get
             {
                 // A stored null or a missing value falls back to a new empty list.
-                var outlookCalendars = GetPropertyValueOrDefault<List<OutlookCalendar>>(StringTable.GetString(33601));
+                var outlookCalendars = GetPropertyValueOrDefault<List<OutlookCalendar>>(ResourceStrings.GetString(33601));
                 if (outlookCalendars == null)
                 {
                     // The empty list is written back through the setter before it is returned, so
@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 return outlookCalendars;
             }
-            set { Properties[StringTable.GetString(32967)] = value; }
+            set { Properties[ResourceStrings.GetString(32967)] = value; }
         }
 
         public bool UseCategories
@@ -29,15 +29,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             get
             {
                 // A nullable read tells "never set" apart from an explicit false.
-                var value = GetPropertyValueOrDefault<bool?>(StringTable.GetString(32863));
+                var value = GetPropertyValueOrDefault<bool?>(ResourceStrings.GetString(32863));
                 if (value.HasValue)
                     return value.GetValueOrDefault();
 
                 // When nothing is stored, the default is taken from ConstantTable (non-zero means
                 // true) and saved through the setter.
-                return UseCategories = ConstantTable.GetInt(2) != 0;
+                return UseCategories = ConstantPool.GetInt(2) != 0;
             }
-            set { Properties[StringTable.GetString(32841)] = value; }
+            set { Properties[ResourceStrings.GetString(32841)] = value; }
         }
 
         public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName) { }

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common.Win32.COM;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
@@ -122,7 +121,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 // The server-side filter selects items that overlap the range: they start before
                 // `to` and end after `from`. The loop then rechecks each item, because the date
                 // string format limits the filter's precision.
-                string filter = "[Start] < '" + to.ToString(StringTable.GetString(33188)) + "'" + " AND [End] > '" + from.ToString(StringTable.GetString(33188)) + "'";
+                string filter = "[Start] < '" + to.ToString(ResourceStrings.GetString(33188)) + "'" + " AND [End] > '" + from.ToString(ResourceStrings.GetString(33188)) + "'";
                 foreach (OutlookCalendar outlookCalendar in outlookCalendars)
                 {
                     object folder;
@@ -212,7 +211,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // Each item is released before moving to the next, so that COM references
                         // do not pile up over a long range.
                         Marshal.ReleaseComObject(autoItem);
-                        autoItem = foundItems.Invoke(StringTable.GetString(32992), BindingFlags.InvokeMethod);
+                        autoItem = foundItems.Invoke(ResourceStrings.GetString(32992), BindingFlags.InvokeMethod);
                     }
                     Marshal.ReleaseComObject(objItems);
                     Marshal.ReleaseComObject(folder);
@@ -231,10 +230,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             try
             {
                 Type t = Type.GetTypeFromProgID("Outlook.Application");
-                if (t == null) { throw new InvalidOperationException(StringTable.GetString(34615)); }
+                if (t == null) { throw new InvalidOperationException(ResourceStrings.GetString(34615)); }
                 outlook = Activator.CreateInstance(t);
-                object ns = outlook.Invoke(StringTable.GetString(34646), BindingFlags.GetProperty);
-                object rootFolders = ns.Invoke(StringTable.GetString(34638), BindingFlags.GetProperty);
+                object ns = outlook.Invoke(ResourceStrings.GetString(34646), BindingFlags.GetProperty);
+                object rootFolders = ns.Invoke(ResourceStrings.GetString(34638), BindingFlags.GetProperty);
                 List<OutlookCalendarFolder> ofcs = new List<OutlookCalendarFolder>();
                 ParseFolders(ofcs, "", rootFolders, 0);
                 Marshal.ReleaseComObject(ns);
@@ -249,7 +248,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         private static void ParseFolders(List<OutlookCalendarFolder> ofcs, string path, object parent, int depth)
         {
-            object item = parent.Invoke(StringTable.GetString(34630), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
+            object item = parent.Invoke(ResourceStrings.GetString(34630), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
             while (item != null)
             {
                 try
@@ -268,7 +267,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception e) { ApplicationLog.WriteError(e); }
-                finally { Marshal.ReleaseComObject(item); item = parent.Invoke(StringTable.GetString(34452), BindingFlags.InvokeMethod | BindingFlags.GetProperty); }
+                finally { Marshal.ReleaseComObject(item); item = parent.Invoke(ResourceStrings.GetString(34452), BindingFlags.InvokeMethod | BindingFlags.GetProperty); }
             }
             return;
         }

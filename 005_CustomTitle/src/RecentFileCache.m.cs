@@ -44,24 +44,24 @@ internal sealed class Pair<T0, T1>
 	{
 		// Each member's hash is folded into a running value by multiplying by the same factor, so
 		// swapping the two members usually gives a different hash.
-		return (Constants.fz(2) * Constants.fz(3) + EqualityComparer<T0>.Default.GetHashCode(_first)) * Constants.fz(3) + EqualityComparer<T1>.Default.GetHashCode(_second);
+		return (ConstantPool.GetInt(2) * ConstantPool.GetInt(3) + EqualityComparer<T0>.Default.GetHashCode(_first)) * ConstantPool.GetInt(3) + EqualityComparer<T1>.Default.GetHashCode(_second);
 	}
 
 	[DebuggerHidden]
 	public override string ToString()
 	{
-		string format = Strings.GetString(29159);
+		string format = ResourceStrings.GetString(29159);
 		// The array is larger than the number of members; only the slots filled here are used by
 		// the format string.
-		object[] array = new object[Constants.fz(4)];
+		object[] array = new object[ConstantPool.GetInt(4)];
 		object[] array2 = array;
-		int num = Constants.fz(0);
+		int num = ConstantPool.GetInt(0);
 		T0 val = _first;
 		// A null member stays null in the argument array, which string.Format renders as an empty
 		// string.
 		array2[num] = ((val == null) ? null : val.ToString());
 		object[] array3 = array;
-		int num2 = Constants.fz(1);
+		int num2 = ConstantPool.GetInt(1);
 		T1 val2 = _second;
 		array3[num2] = ((val2 == null) ? null : val2.ToString());
 		return string.Format(null, format, array);

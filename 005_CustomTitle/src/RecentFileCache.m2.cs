@@ -56,30 +56,30 @@ internal sealed class Quartet<T0, T1, T2, T3>
 	{
 		// The same multiply-and-add fold as the two-value tuple, applied across four members in
 		// order, so member order affects the hash.
-		return (((Constants.fz(5) * Constants.fz(3) + EqualityComparer<T0>.Default.GetHashCode(_first)) * Constants.fz(3) + EqualityComparer<T1>.Default.GetHashCode(_second)) * Constants.fz(3) + EqualityComparer<T2>.Default.GetHashCode(_third)) * Constants.fz(3) + EqualityComparer<T3>.Default.GetHashCode(_fourth);
+		return (((ConstantPool.GetInt(5) * ConstantPool.GetInt(3) + EqualityComparer<T0>.Default.GetHashCode(_first)) * ConstantPool.GetInt(3) + EqualityComparer<T1>.Default.GetHashCode(_second)) * ConstantPool.GetInt(3) + EqualityComparer<T2>.Default.GetHashCode(_third)) * ConstantPool.GetInt(3) + EqualityComparer<T3>.Default.GetHashCode(_fourth);
 	}
 
 	[DebuggerHidden]
 	public override string ToString()
 	{
-		string format = Strings.GetString(28818);
+		string format = ResourceStrings.GetString(28818);
 		// The array is larger than four; the members go to the specific slots the format string
 		// expects, not to consecutive ones.
-		object[] array = new object[Constants.fz(6)];
+		object[] array = new object[ConstantPool.GetInt(6)];
 		object[] array2 = array;
-		int num = Constants.fz(0);
+		int num = ConstantPool.GetInt(0);
 		T0 val = _first;
 		array2[num] = ((val == null) ? null : val.ToString());
 		object[] array3 = array;
-		int num2 = Constants.fz(1);
+		int num2 = ConstantPool.GetInt(1);
 		T1 val2 = _second;
 		array3[num2] = ((val2 == null) ? null : val2.ToString());
 		object[] array4 = array;
-		int num3 = Constants.fz(4);
+		int num3 = ConstantPool.GetInt(4);
 		T2 val3 = _third;
 		array4[num3] = ((val3 == null) ? null : val3.ToString());
 		object[] array5 = array;
-		int num4 = Constants.fz(7);
+		int num4 = ConstantPool.GetInt(7);
 		T3 val4 = _fourth;
 		array5[num4] = ((val4 == null) ? null : val4.ToString());
 		return string.Format(null, format, array);

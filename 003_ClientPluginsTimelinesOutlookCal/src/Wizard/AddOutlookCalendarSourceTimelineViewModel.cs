@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Client.Main.Mvvm;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
@@ -14,7 +13,6 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
@@ -248,8 +246,8 @@ public class AddOutlookCalendarSourceTimelineViewModel
             {
                 // A new timeline is created here on each attempt while nothing is being edited, so
                 // a failed attempt leaves nothing behind in the state.
-                timeline = (OutlookCalendarTimeline) _timelineFactory.Create("Outlook.Calendar", "Outlook.Calendar");
-                timeline.SourceTypeName = "Outlook.Calendar";
+                timeline = (OutlookCalendarTimeline) _timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
+                timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
             }
             else
             {

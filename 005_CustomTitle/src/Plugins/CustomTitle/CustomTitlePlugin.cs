@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
@@ -26,7 +25,7 @@ public class CustomTitlePlugin : IDisposable
 		UpdateJumpListConfig(settings);
 		// The move runs before the template is created, so an existing rules file is never
 		// replaced by a fresh template.
-		MoveData(Path.Combine(settings.DataDir(), Strings.GetString(28969)), this.customTitleRetreiver.GetLocalRulesFilePath());
+		MoveData(Path.Combine(settings.DataDir(), ResourceStrings.GetString(28969)), this.customTitleRetreiver.GetLocalRulesFilePath());
 		UpdateCustomTitleConfig(this.customTitleRetreiver.GetLocalRulesFilePath());
 	}
 
