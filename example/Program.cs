@@ -6,6 +6,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Client.Timelines.Messaging;
@@ -218,6 +219,10 @@ public class PluginHost
 		if (file.TryGetProperty("properties", out var properties))
 			foreach (var property in properties.EnumerateObject())
 				timeline.Properties[property.Name] = StoredValue(property.Value);
+		// Runs begin signed in: the stored token stands in for the sign-in, as when the wizard
+		// opens a saved timeline.
+		if (timeline is ExchangeCalendarTimeline exchange && exchange.AccessToken != null)
+			Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(exchange);
 		return timeline;
 	}
 
@@ -226,8 +231,6 @@ public class PluginHost
 		JsonValueKind.String => value.GetString(),
 		JsonValueKind.Number when value.TryGetInt32(out var number) => number,
 		JsonValueKind.True or JsonValueKind.False => value.GetBoolean(),
-		JsonValueKind.Array when value.EnumerateArray().All(v => v.ValueKind == JsonValueKind.String) => value.Deserialize<string[]>(),
-		JsonValueKind.Array when value.EnumerateArray().All(v => v.ValueKind == JsonValueKind.Number) => value.Deserialize<int[]>(),
 		_ => value.Clone(),
 	};
 

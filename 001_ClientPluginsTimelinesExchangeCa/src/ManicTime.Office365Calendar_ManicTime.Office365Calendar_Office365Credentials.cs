@@ -17,6 +17,13 @@ public class Office365Credentials
 
     internal string SerializedTokenCacheFormat { get; private set; }
 
+    internal string Username { get; private set; }
+
+    /// <summary>
+    /// Protected by the host; unprotected where it is used.
+    /// </summary>
+    internal string Password { get; private set; }
+
     /// <summary>
     /// SerializedTokenCacheFormat stays null with this constructor.
     /// </summary>
@@ -61,5 +68,7 @@ public class Office365Credentials
         // example 300 becomes 44). A null cache here throws rather than clearing the field.
         SerializedTokenCache = timeline.SerializedTokenCache.Select(a => (byte)a).ToArray();
         SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
+        Username = timeline.GetPropertyValueOrDefault<string>("Username");
+        Password = timeline.GetPropertyValueOrDefault<string>("ClientId");
     }
 }

@@ -6,11 +6,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.ApiClients;
 using ManicTime.Office365Calendar.Models;
 using OutlookConnectorPlugin.Wizard;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -68,6 +70,30 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
         }
         
+        /// <summary>
+        /// The events of the last olderThanDays days up to now, one appointment each: through the
+        /// legacy Exchange service when a user name is given, else from the selected calendars of
+        /// the signed-in account.
+        /// </summary>
+        public IEnumerable<Appointment> ProcessActiveSyncData(string calendarName, string username, string password, IPE ipe, int olderThanDays)
+        {
+            var to = DateTime.Now;
+            var from = to.AddDays(-olderThanDays);
+            if (!string.IsNullOrEmpty(username))
+            {
+                return ExchangeCalendarService.GetCalendarItems(username, ipe.Unprotect(password), from, to)
+                    .Select(item => new Appointment(item.Subject, item.Start.ToLocalTime(), item.End.ToLocalTime(), item.Location, calendarName,
+                        item.Categories?.FirstOrDefault()))
+                    .ToList();
+            }
+
+            return GetSelectedCalendarsWithItems(from, to).ToArrayAsync().Result
+                .SelectMany(calendar => calendar.Items.Select(item => new Appointment(item.Subject,
+                    CalendarItemService.ToTimeZone(item.Start, TimeZoneInfo.Local), CalendarItemService.ToTimeZone(item.End, TimeZoneInfo.Local),
+                    item.Location?.DisplayName, calendar.CalendarData.Name, item.Categories?.FirstOrDefault())))
+                .ToList();
+        }
+
         public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline? timeline = null)
         {
             await UpdateAccessToken(timeline).ConfigureAwait(false);

@@ -28,7 +28,10 @@ namespace Finkit.ManicTime.Common
 		public const string HelpAddOutlookTimeline = "help/add-outlook-timeline";
 		public const string AuthenticationIssues = "help/authentication-issues";
 	}
+}
 
+namespace Finkit.ManicTime.Client.Plugins
+{
 	public static class ClientResources
 	{
 		public const string PluginExchangeCalendar_ActivityAnnotation_Started = "Started {0:yyyy-MM-dd HH:mm}, ended {1:yyyy-MM-dd HH:mm}";

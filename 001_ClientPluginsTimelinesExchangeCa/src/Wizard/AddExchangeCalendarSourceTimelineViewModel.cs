@@ -13,6 +13,7 @@ using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
+using OutlookConnectorPlugin.Wizard;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -206,7 +207,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // A new timeline forces a token refresh so the user signs in afresh. When editing,
                 // the stored credentials loaded in OnViewLoaded are reused if still valid.
                 // ConfigureAwait(false) means the code after each await may run off the UI thread.
-                await authentication.RefreshTokenSilentlyAsync(forceUpdate: !isEditingExistingTimeline, cancelTokenSource.Token).ConfigureAwait(false);
+                await authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: !isEditingExistingTimeline, cancelTokenSource.Token).ConfigureAwait(false);
                 await LoadCalendars().ConfigureAwait(false);
                 IsAuthSuccess = true;
             }
@@ -276,8 +277,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (ExchangeCalendarTimeline)timelineFactory.Create("exchangecalendartimeline", "exchangecalendartimeline");
-                    timeline.SourceTypeName = "exchangecalendartimeline";
+                    timeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                     timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
