@@ -1,3 +1,6 @@
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -18,6 +21,29 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
         private const string DisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+        public GoogleCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+            GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(DisplayNameKey))
+                .WithAllowMultipleInstances(true);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new GoogleCalendarTimeline(timelineType, "GoogleCalendar",
+                "Media/GoogleCalendar32.png", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(DisplayNameKey), 50)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
+                .WithIcon32Path("Media/GoogleCalendar32.png"));
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, googleCalendarActivityFetcher);
+        }
     }
 
     public class GoogleCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
@@ -38,6 +64,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarImporter>();
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

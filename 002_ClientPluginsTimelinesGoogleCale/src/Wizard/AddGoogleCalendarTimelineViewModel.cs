@@ -12,6 +12,7 @@ using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
+using ClientPlugins.GoogleCalendar.Core;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
@@ -255,8 +256,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // A new timeline cannot be saved without a successful sign-in.
                 if (credential == null)
                     return false;
-                timeline = (GoogleCalendarTimeline) timelineFactory.Create("GoogleCalendar", "CalendarImporter");
-                timeline.SourceTypeName = "GoogleCalendar";
+                timeline = (GoogleCalendarTimeline) timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 // Storing userId ties the timeline to the credential obtained under that same key.
                 timeline.TimelineKey = userId;
                 timeline.SourceAddress = "";
