@@ -26,13 +26,8 @@ namespace ManicTime.Office365Calendar
             Timeout = TimeSpan.FromSeconds(60),
         });
 
-        public async Task<Office365CalendarData[]> GetCalendars(string accessToken)
-        {
-            var calendars = new List<Office365CalendarData>();
-            await foreach (var calendar in client.GetAllPages<Office365CalendarData>(accessToken, "me/calendars").ConfigureAwait(false))
-                calendars.Add(calendar);
-            return calendars.ToArray();
-        }
+        public async Task<Office365CalendarData[]> GetCalendars(string accessToken) =>
+            await client.GetAllPages<Office365CalendarData>(accessToken, "me/calendars").ToArrayAsync().ConfigureAwait(false);
 
         public IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime start, DateTime end) =>
             client.GetAllPages<CalendarItem>(accessToken,
