@@ -71,7 +71,7 @@ public sealed class CalendarServerFixture : IDisposable
 				},
 				new
 				{
-					id = "other", name = "Other", isDefaultCalendar = false,
+					id = "other", name = "Other", hexColor = "", isDefaultCalendar = false,
 					events = new object[] { new { id = "o1", subject = "Night shift", location = "Plant", categories = new[] { "Ops" }, start = At(-1, 22), end = At(0, 2) } },
 				},
 			},
