@@ -139,7 +139,7 @@ public static class ExchangeCalendarImporter
     {
         group.DisplayName = displayName;
         group.DisplayKey = group.DisplayName;
-        group.Color = !string.IsNullOrEmpty(color) ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(127, 186, 0);
+        group.Color = !color.IsNullOrEmpty() ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(127, 186, 0);
         group.SourceId = displayName;
         return group;
     }
