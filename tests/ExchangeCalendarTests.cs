@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Example;
 using Finkit.ManicTime.Client.Timelines.Messaging;
@@ -21,15 +22,15 @@ public class ExchangeCalendarTests
 	private static readonly DateTime Today = CalendarServerFixture.Today;
 	private readonly PluginHost host = TestHost.Start("""{ "CalendarEventFetchDurationInDays": 30 }""");
 
-	private ExchangeCalendarTimeline Timeline(string token = CalendarServerFixture.GraphToken, string[] selectedCalendars = null, string validUntil = "2099-01-01T00:00:00Z")
+	private ExchangeCalendarTimeline Timeline(string token = CalendarServerFixture.GraphToken, string[] selectedCalendars = null, string validUntil = "2099-01-01T00:00:00Z", bool storedCache = true)
 	{
 		var path = Path.GetTempFileName();
 		File.WriteAllText(path, JsonSerializer.Serialize(new
 		{
 			type = TypeName,
 			displayName = "Work",
-			properties = new { AccessToken = token, ValidUntilUtc = validUntil, SerializedTokenCache = new int[0], SelectedCalendars = selectedCalendars },
-		}));
+			properties = new { AccessToken = token, ValidUntilUtc = validUntil, SerializedTokenCache = storedCache ? new int[0] : null, SelectedCalendars = selectedCalendars },
+		}, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull }));
 		return (ExchangeCalendarTimeline)host.LoadTimeline(path);
 	}
 
@@ -125,6 +126,15 @@ public class ExchangeCalendarTests
 		var saved = host.Services.GetRequiredService<TimelinesMessageClient>().Saved[timeline.TimelineKey];
 		Assert.Equal(saved.Timestamp, timeline.Timestamp);
 		Assert.Equal(CalendarServerFixture.GraphToken, saved.Properties[nameof(ExchangeCalendarTimeline.AccessToken)]);
+	}
+
+	[Fact]
+	public async Task ATimelineThatNeverStoredATokenCacheIsUsedAndSavedWithoutOne()
+	{
+		var timeline = Timeline(storedCache: false);
+
+		Assert.Equal(["main", "other"], (await host.Services.GetRequiredService<Office365CalendarService>().GetCalendars(timeline)).Select(c => c.Id));
+		Assert.Null(timeline.SerializedTokenCache);
 	}
 
 	[Fact]

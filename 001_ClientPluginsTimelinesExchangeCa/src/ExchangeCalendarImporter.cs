@@ -162,6 +162,12 @@ public static class ExchangeCalendarImporter
                 if (from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToClockLocalTime())
                     continue;
             }
+            else if (calendarItem.End.ToClockLocalTime() <= from || calendarItem.Start.ToClockLocalTime() >= to)
+            {
+                // The query window is widened by a day on each side, so timed events that lie
+                // wholly outside [from, to] are skipped here.
+                continue;
+            }
 
             var activity = getNewActivity();
             activity.SourceId = calendarItem.ItemId.Id;

@@ -65,8 +65,8 @@ public class Office365Credentials
 
         AccessToken = timeline.AccessToken;
         // Each element is cast to byte, so values above 255 keep only their low 8 bits (for
-        // example 300 becomes 44). A null cache here throws rather than clearing the field.
-        SerializedTokenCache = timeline.SerializedTokenCache.Select(a => (byte)a).ToArray();
+        // example 300 becomes 44). A timeline that never stored a cache leaves the field null.
+        SerializedTokenCache = timeline.SerializedTokenCache?.Select(a => (byte)a).ToArray();
         SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
         Username = timeline.GetPropertyValueOrDefault<string>("Username");
         Password = timeline.GetPropertyValueOrDefault<string>("ClientId");

@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			client.UserTokenCache.SetAfterAccess(OnTokenCacheUpdate);
 			AuthenticationResult authenticationResult = await client.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
 
-			_credentials.SetGlobalCredentials(authenticationResult, _token, nameof(AuthenticateAsync));
+			_credentials.SetGlobalCredentials(authenticationResult, _token, TokenV3Format);
 		}
 
 		public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -48,7 +48,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				}
 
 
-				var client = PublicClientApplicationBuilder.Create("00000000-0000-0000-0000-000000000000")
+				var client = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
+				.WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
 				.WithRedirectUri(AuthenticationConstants.ReplyUri)
 				.Build();
 
@@ -61,7 +62,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				// With no stored account, FirstOrDefault yields null and MSAL raises
 				// MsalUiRequiredException, which falls through to interactive sign-in.
 				AuthenticationResult authenticationResult = await client.AcquireTokenSilent(AuthenticationConstants.GraphScopes, result.FirstOrDefault()).ExecuteAsync();
-				_credentials.SetGlobalCredentials(authenticationResult, _token, nameof(RefreshTokenSilentlyAsync));
+				_credentials.SetGlobalCredentials(authenticationResult, _token, TokenV3Format);
 			}
 			catch (Exception e) when (e is MsalUiRequiredException)
 			{
@@ -69,8 +70,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			}
 			catch (Exception e)
 			{
-				// Other failures are only logged, leaving the credentials unchanged.
+				// Other failures are logged and passed on, so the caller does not go on with an
+				// expired or missing token.
 				ApplicationLog.WriteError(e);
+				throw;
 			}
 		}
 

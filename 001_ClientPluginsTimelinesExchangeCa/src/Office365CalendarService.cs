@@ -148,8 +148,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             timeline.AccessToken = globCredentials.AccessToken;
             timeline.ValidUntilUtc = globCredentials.ValidUntilUtc.FormatIso8601();
-            // The token cache is stored on the timeline as an int array, one int per byte.
-            timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
+            // The token cache is stored on the timeline as an int array, one int per byte; no cache
+            // stores none.
+            timeline.SerializedTokenCache = globCredentials.SerializedTokenCache?.Select(x => (int)x).ToArray();
             timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
             
             // Blocks on the save, so the timeline's timestamp is updated before the caller

@@ -39,7 +39,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             range.MaxEntriesReturned = ConstantPool.GetInt(16);
             range.MaxEntriesReturnedSpecified = true;
 
-            return GetCalendarItems(port, range);
+            try
+            {
+                return GetCalendarItems(port, range);
+            }
+            finally
+            {
+                // The items are in hand or the call failed: the channel is released either way.
+                port.Abort();
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient port, CalendarViewType range)

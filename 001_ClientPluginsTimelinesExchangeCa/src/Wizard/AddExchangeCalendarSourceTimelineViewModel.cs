@@ -174,10 +174,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             if (State.EditedTimeline != null)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["updateexchangecalendartimeline"] : State.EditedTimeline.DisplayName;
-                // Stored in seconds, so a saved interval of 15 minutes comes back as "900".
-                // SaveTimeline reads UpdateInterval back as seconds, which keeps the round trip
-                // consistent.
-                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
+                // Shown in minutes, as SaveTimeline reads UpdateInterval back, which keeps the
+                // round trip consistent.
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalMinutes.ToString(CultureInfo.InvariantCulture);
                 var exchangeCalendarTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
 
                 // Only timelines that already hold an access token seed the shared credentials.
@@ -284,10 +283,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
                 timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["exchangecalendartimeline"] : Title;
-                // Seconds, not minutes. An empty field falls back to 15 seconds. Non-numeric text
+                // Minutes. An empty field falls back to 15 minutes. Non-numeric text
                 // makes int.Parse throw, which the catch below turns into Error and a false
                 // return. MoveToNext normally replaces such text with "5" first.
-                timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 15 : int.Parse(UpdateInterval));
+                timeline.UpdateInterval = TimeSpan.FromMinutes(string.IsNullOrEmpty(UpdateInterval) ? 15 : int.Parse(UpdateInterval));
                 timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
                 ((ConcurrentDictionary<string, object>)timeline.Properties).TryRemove("AccountId", out _);
                 ((ConcurrentDictionary<string, object>)timeline.Properties).TryRemove("RefreshToken", out _);
@@ -349,10 +348,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         protected override void OnCancel()
         {
-            if (cancelTokenSource != null)
+            // Read once, as the connection test's finally block may clear the field on a worker
+            // thread.
+            var source = cancelTokenSource;
+            if (source != null)
             {
-                cancelTokenSource.Cancel();
-                cancelTokenSource.Dispose();
+                source.Cancel();
+                source.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
