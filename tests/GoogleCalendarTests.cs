@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Example;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
@@ -29,6 +31,11 @@ public class GoogleCalendarTests
 		{
 			["access_token"] = CalendarServerFixture.GoogleToken, ["token_type"] = "Bearer", ["expires_in"] = 3153600000L,
 			["refresh_token"] = "refresh", ["Issued"] = DateTime.UtcNow, ["IssuedUtc"] = DateTime.UtcNow,
+		}));
+		// A revoked sign-in: the server refuses its token, and there is nothing to refresh it with.
+		File.WriteAllText(Path.Combine(content, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-revoked-key"), JsonSerializer.Serialize(new Dictionary<string, object>
+		{
+			["access_token"] = "revoked", ["token_type"] = "Bearer", ["expires_in"] = 3153600000L, ["Issued"] = DateTime.UtcNow, ["IssuedUtc"] = DateTime.UtcNow,
 		}));
 	}
 
@@ -112,6 +119,20 @@ public class GoogleCalendarTests
 
 		var dayBefore = Import(Today.AddDays(-2), Today.AddDays(-1)).Single();
 		Assert.Equal((Today.AddDays(-2).AddHours(22), Today.AddDays(-1)), (dayBefore.StartTime, dayBefore.EndTime));
+	}
+
+	[Fact]
+	public void EditingATimelineWhoseCalendarListFailsShowsTheError()
+	{
+		var timeline = Timeline("work");
+		timeline.TimelineKey = "revoked-key";
+		var wizard = (AddGoogleCalendarTimelineViewModel)host.Registry.AddTimelineViewModelFactories[TypeName]();
+		wizard.State = new TimelineEditorWizardState { EditedTimeline = timeline };
+
+		wizard.OnViewLoaded(false);
+
+		Assert.True(SpinWait.SpinUntil(() => wizard.Error != null, TimeSpan.FromSeconds(10)));
+		Assert.False(wizard.ConnectionSuccessful);
 	}
 
 	[Fact]

@@ -89,7 +89,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                 ? from.AsStartDate(startDateShift)
                                 : calendarEvent.StartTime.DateTime;
                             // Clamps the end to the range end when the event runs past it.
-                            activity.EndTime = to < calendarEvent.EndTime.DateTime
+                            activity.EndTime = to.AsStartDate(startDateShift) < calendarEvent.EndTime.DateTime
                                 ? to.AsStartDate(startDateShift)
                                 : calendarEvent.EndTime.DateTime;
                         }

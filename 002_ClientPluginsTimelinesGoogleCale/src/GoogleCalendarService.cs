@@ -64,14 +64,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             if (this.CalendarColors == null)
                 await this.SetCalendarColors(timelineKey);
 
-            var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             return await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, this.CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             var calendars = await GoogleApiService.GetCalendarListAsync(calendarService);
 
             // Every entry starts unchecked, leaving calendar selection to the user.
@@ -92,7 +92,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task SetCalendarColors(string timelineKey)
         {
-            var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             this.CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }
 
@@ -111,7 +111,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var credentials = await this.GetCredentialsAsync(timelineKey, CancellationToken.None);
 
             // A new service is built on every call, each one going through the credential lookup
-            // again.
+            // again; the caller disposes it.
             return new CalendarService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credentials,

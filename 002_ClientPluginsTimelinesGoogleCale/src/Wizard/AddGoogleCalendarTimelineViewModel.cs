@@ -152,7 +152,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                     ? Translation.Current[Keys.AddGoogleCalendarTimeline.TitleGoogle]
                     : State.EditedTimeline.DisplayName;
-                await LoadCalendarListAsync();
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception e)
+                {
+                    // A failed list load is shown, as after signing in.
+                    Error = e;
+                }
             }
             AuthorizeCommand.CanExecute = canExecute;
         }
@@ -279,7 +287,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Refuse to save with nothing checked: the error is shown and the page stays open.
             if (!ArrayExtensions.Any(selectedItems))
             {
-                Error = new ArgumentException(Keys.AddGoogleCalendarTimeline.NoCalendarsSelected);
+                Error = new ArgumentException(Translation.Current[Keys.AddGoogleCalendarTimeline.NoCalendarsSelected]);
                 ConnectionStatusVisible = true;
                 return false;
             }
