@@ -43,11 +43,12 @@ public class OutlookCalendarTests
 	}
 
 	[Fact]
-	public void ColourMapCoversTheTwentySixCategoryColours()
+	public void ColourMapCoversTheTwentySixCategoryColoursAndNone()
 	{
 		Assert.Equal(0x0, OutlookGroups.MapOutlookColorToColor(0));
 		Assert.Equal(0x949494, OutlookGroups.MapOutlookColorToColor(25));
 		Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
-		Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(-1));
+		Assert.Equal(0x0, OutlookGroups.MapOutlookColorToColor(-1));
+		Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(-2));
 	}
 }

@@ -26,12 +26,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             currentDefaultGroup = defaultGroup; Add(DefaultGroup);
         }
         /// <summary>
-        /// Maps the client's category color index (0–25) to an RGB integer. Any other index throws.
+        /// Maps the client's category color index (0–25, or -1 for none) to an RGB integer. Any other
+        /// index throws.
         /// </summary>
         public static int MapOutlookColorToColor(int outlookColor) // Outlook Color Tag Values: http://msdn.microsoft.com/en-us/library/office/ff863317%28v=office.15%29.aspx
         {
             switch (outlookColor)
             {
+                case -1:
                 case 0: return 0x0;
                 case 1: return 0xCE0000;
                 case 2: return 0x61DE00;
@@ -110,7 +112,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Group g = getNewGroup();
                         g.DisplayName = o.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, o, new object[] { }).ToString();
                         g.DisplayKey = g.DisplayName;
-                        // Throws for a color index outside 0–25, which aborts the whole import.
+                        // Throws for a color index outside -1–25, which aborts the whole import.
                         g.Color = OutlookGroups.MapOutlookColorToColor((int)o.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, o, new object[] { }));
                         g.SourceId = g.DisplayName;
                         groups.Add(g);
@@ -130,8 +132,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     if (outlookCalendar.OutlookCalendarId == null) { folder = ns.Invoke("GetDefaultFolder", BindingFlags.InvokeMethod, 9); }
                     else { folder = ns.Invoke("GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId); }
                     object objItems = folder.Invoke("Items", BindingFlags.GetProperty);
-                    // Sorts by start time, descending. The sort must be applied before Find for
-                    // the found items to follow this order.
+                    // Sorts by start time, descending. The sort must be applied before Restrict
+                    // for the found items to follow this order.
                     objItems.Invoke("Sort", BindingFlags.InvokeMethod, "[Start]", true);
                     Group currentGroup = getNewGroup();
                     currentGroup.DisplayName = outlookCalendar.Name;
@@ -141,7 +143,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     currentGroup.Color = outlookCalendar.Color;
                     groups.SetDefaultGroup(currentGroup);
                     Dictionary<string, Group> dynamicGroups = new Dictionary<string, Group>();
-                    object foundItems = objItems.Invoke("Find", BindingFlags.InvokeMethod, filter);
+                    object foundItems = objItems.Invoke("Restrict", BindingFlags.InvokeMethod, filter);
                     object autoItem = foundItems.Invoke("GetFirst", BindingFlags.InvokeMethod);
                     while (autoItem != null)
                     {
@@ -182,11 +184,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 }
                                 activity.Group = dynamicGroups[name.ToLower()];
                             }
-                            // When the body is present, the tooltip is "Location: " followed by
-                            // the body, then the location on a new line if there is one. When the
-                            // body is empty, the tooltip is only the location. When both are
+                            // When the location is present, the tooltip is "Location: " followed by
+                            // the location, then the body on a new line if there is one. When the
+                            // location is empty, the tooltip is only the body. When both are
                             // empty, it is empty.
-                            string tooltip = string.IsNullOrEmpty(body) && string.IsNullOrEmpty(location) ? string.Empty : string.IsNullOrEmpty(body) == false ? "Location: " + body + (string.IsNullOrEmpty(location) ? string.Empty : Environment.NewLine + location) : location;
+                            string tooltip = string.IsNullOrEmpty(body) && string.IsNullOrEmpty(location) ? string.Empty : string.IsNullOrEmpty(location) == false ? "Location: " + location + (string.IsNullOrEmpty(body) ? string.Empty : Environment.NewLine + body) : body;
                             activity.TooltipDescription = tooltip;
                             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
                             activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltip);
