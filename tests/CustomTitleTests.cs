@@ -1,3 +1,4 @@
+using System.Reflection;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
@@ -64,7 +65,9 @@ public class CustomTitleTests
 			"notepad\t^Final (.+) - Notepad$\t\t\t\t\t\t$1",
 			"notepad\t^Draft (.+) - Notepad$\t\t\t^Draft (.+) - Other$",
 			"paint\t^(.+) - Paint$\t\t\t^(\\w+)\\.png - Paint$\t\tpicture $1",
-			"paint\t^(.+) - Paint$"));
+			"paint\t^(.+) - Paint$",
+			"calc\t^(.+ - Calc$",
+			"calc\t^(.+) - Calc$"));
 
 		// A title replacement that doesn't match skips the rule; a document pattern that doesn't
 		// match leaves the document name empty; comment and tab-less rows are no rules.
@@ -73,6 +76,29 @@ public class CustomTitleTests
 		// A document replacement that doesn't match skips the rule.
 		Assert.Equal("x.png|picture x", Name(retriever.GetDocument(App("paint", "x.png - Paint"))));
 		Assert.Equal("x.jpg|x.jpg", Name(retriever.GetDocument(App("paint", "x.jpg - Paint"))));
+		// A pattern that is no regular expression disables its own rule alone.
+		Assert.Equal("1+1|1+1", Name(retriever.GetDocument(App("calc", "1+1 - Calc"))));
+	}
+
+	[Fact]
+	public void DisposingWhileARulesFileEventWaitsForALookupDoesNotDeadlock()
+	{
+		var retriever = (CustomTitleRetreiver)Retriever(Rules("notepad\t^(.+) - Notepad$"));
+		retriever.GetDocument(App("notepad", "a.txt - Notepad"));
+		var lookupLock = typeof(CustomTitleRetreiver).GetField("_lock", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(retriever)!;
+		var disposer = new Thread(() =>
+		{
+			// As in a lookup: the rules file changes, and its event waits for the lookup to end.
+			lock (lookupLock)
+			{
+				File.AppendAllText(Path.Combine(local, "customTitle.tsv"), Rules("paint\t^(.+) - Paint$"));
+				Thread.Sleep(1000);
+				retriever.Dispose();
+			}
+		}) { IsBackground = true };
+		disposer.Start();
+
+		Assert.True(disposer.Join(TimeSpan.FromSeconds(10)));
 	}
 
 	[Fact]

@@ -96,14 +96,18 @@ public class CustomTitleFileWatcher
 
 	private void OnFil(object sender, FileSystemEventArgs e)
 	{
+		bool changed;
 		lock (_syncRoot)
 		{
 			// The filter matches the name at any depth, so the full path is checked against the
 			// target; the null check drops events that arrive after Stop.
-			if (_fileWatcher != null && string.Compare(e.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0)
-			{
-				EmitChanged();
-			}
+			changed = _fileWatcher != null && string.Compare(e.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0;
+		}
+		// Raised outside the lock, so a handler that waits for its owner's lock while the owner
+		// stops this watcher can't deadlock.
+		if (changed)
+		{
+			EmitChanged();
 		}
 	}
 
