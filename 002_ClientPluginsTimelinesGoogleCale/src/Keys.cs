@@ -19,16 +19,16 @@ namespace ClientPlugins.GoogleCalendar
     /// <summary>
     /// The names under which the timeline keeps its options.
     /// </summary>
-    public static class opt
+    public static class Options
     {
-        public static class groupColor
+        public static class GroupColor
         {
-            public const string key = "GroupColor";
+            public const string Key = "GroupColor";
         }
 
-        public static class calendarsToShow
+        public static class CalendarsToShow
         {
-            public const string key = "CalendarsToShow";
+            public const string Key = "CalendarsToShow";
         }
     }
 }
