@@ -48,16 +48,16 @@ public class CustomTitleFileWatcher
 				// leave duplicate handlers.
 				Stop();
 				_fileWatcher = new FileSystemWatcher(_parentDirectory, _fileName);
-				_fileWatcher.Changed += OnFil;
-				_fileWatcher.Created += OnFil;
-				_fileWatcher.Deleted += OnFil;
-				_fileWatcher.Renamed += OnFil;
+				_fileWatcher.Changed += OnFileChanged;
+				_fileWatcher.Created += OnFileChanged;
+				_fileWatcher.Deleted += OnFileChanged;
+				_fileWatcher.Renamed += OnFileChanged;
 				// Subdirectories are included because the file lives one level below the watched
 				// root.
 				_fileWatcher.IncludeSubdirectories = true;
 				_fileWatcher.EnableRaisingEvents = true;
 				_folderWatcher = new FileSystemWatcher(_parentDirectory);
-				_folderWatcher.Renamed += OnMov;
+				_folderWatcher.Renamed += OnFolderRenamed;
 				_folderWatcher.IncludeSubdirectories = true;
 				_folderWatcher.EnableRaisingEvents = true;
 			}
@@ -77,24 +77,24 @@ public class CustomTitleFileWatcher
 			if (_fileWatcher != null)
 			{
 				_fileWatcher.EnableRaisingEvents = false;
-				_fileWatcher.Changed -= OnFil;
-				_fileWatcher.Created -= OnFil;
-				_fileWatcher.Deleted -= OnFil;
-				_fileWatcher.Renamed -= OnFil;
+				_fileWatcher.Changed -= OnFileChanged;
+				_fileWatcher.Created -= OnFileChanged;
+				_fileWatcher.Deleted -= OnFileChanged;
+				_fileWatcher.Renamed -= OnFileChanged;
 				_fileWatcher.Dispose();
 				_fileWatcher = null;
 			}
 			if (_folderWatcher != null)
 			{
 				_folderWatcher.EnableRaisingEvents = false;
-				_folderWatcher.Renamed -= OnMov;
+				_folderWatcher.Renamed -= OnFolderRenamed;
 				_folderWatcher.Dispose();
 				_folderWatcher = null;
 			}
 		}
 	}
 
-	private void OnFil(object sender, FileSystemEventArgs e)
+	private void OnFileChanged(object sender, FileSystemEventArgs e)
 	{
 		bool changed;
 		lock (_syncRoot)
@@ -111,7 +111,7 @@ public class CustomTitleFileWatcher
 		}
 	}
 
-	private void OnMov(object sender, RenamedEventArgs e)
+	private void OnFolderRenamed(object sender, RenamedEventArgs e)
 	{
 		// Fires when the folder is renamed away or back while the file exists inside, or when the
 		// file itself is renamed.
