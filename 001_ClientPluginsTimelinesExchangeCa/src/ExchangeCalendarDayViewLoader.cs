@@ -19,14 +19,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	{
 		private readonly ITimelineEntityFactory _timelineEntityFactory;
 		private readonly Office365Credentials _credentials;
-		private readonly Office365CalendarService _office365CalenderService;
+		private readonly Office365CalendarService _office365CalendarService;
 		private readonly IPE _iIpe;
 		private readonly GlobalAppSettings _globalAppSettings;
-		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE iIpe, GlobalAppSettings globalAppSettings)
 		{
 			_timelineEntityFactory = timelineEntityFactory;
 			_credentials = credentials;
-			_office365CalenderService = office365CalenderService;
+			_office365CalendarService = office365CalendarService;
 			_iIpe = iIpe;
 			_globalAppSettings = globalAppSettings;
 		}
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					// Each timeline is fetched separately, using its own name as the calendar to
 					// read. The look-back window in days comes from the global settings.
 					var olderThanDays = _globalAppSettings.CalendarEventFetchDurationInDays;
-					var appointments = _office365CalenderService.ProcessActiveSyncData(timeline.Name, _credentials.Username, _credentials.Password,_iIpe, olderThanDays).ToList();
+					var appointments = _office365CalendarService.ProcessActiveSyncData(timeline.Name, _credentials.Username, _credentials.Password,_iIpe, olderThanDays).ToList();
 					
 						foreach (var appointment in appointments)
 						{

@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public static class ExchangeCalendarImporter
 {
     public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to,
-        Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+        Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
         // Stored credentials take precedence: when both "ClientId" and "Username" are present the
         // legacy service is used even if an access token also exists.
@@ -39,8 +39,8 @@ public static class ExchangeCalendarImporter
         {
             // This blocks on asynchronous calls, so the caller waits until every selected calendar
             // and the mailbox time zone have loaded.
-            var calendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
-            var timeZoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var calendarsWithItems = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
+            var timeZoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
             // When no calendars are selected, every item is placed in the single "Important" group
             // instead of a group per calendar.
             return ImportItemsNewApi(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, timeZoneSetting, timeline.SelectedCalendars.IsNullOrEmpty());

@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Credentials credentials;
         private readonly Office365Authentication authentication;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
         private bool isEditingExistingTimeline;
         private string updateInterval;
         private string title;
@@ -149,12 +149,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineFactory timelineFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             Name = Translation.Current["exchangecalendartimeline"];
             Title = Translation.Current["exchangecalendartimeline"];
             UpdateInterval = "15";
@@ -243,7 +243,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Null for a new timeline. In that case no calendars are pre-ticked.
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-            var calendars = await office365CalenderService.GetCalendarViewModelItems();
+            var calendars = await office365CalendarService.GetCalendarViewModelItems();
             CalendarList = calendars;
 
             // Ticks the calendars saved on an edited timeline by matching on Id. Ids that no
