@@ -51,12 +51,11 @@ public static class ExchangeCalendarImporter
         throw new Exception("No authentication is set.");
     }
 
-    private static Activity[] ImportItemsNewApi(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] calendarWithItems, DateTime from, DateTime to,
+    private static Activity[] ImportItemsNewApi(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] calendarsWithItems, DateTime from, DateTime to,
         TimeSpan dayStartShift, Office365TimeZone timezoneSetting, bool importMainCalendarItems)
     {
         // The mailbox time zone id must be known to the local system, otherwise the lookup throws.
         var timeZone = TimeZoneInfo.FindSystemTimeZoneById(timezoneSetting.TimeZone);
-        var calendarsWithItems = calendarWithItems;
         var activities = new List<Activity>();
         for (var i = 0; i < calendarsWithItems.Length; i++)
         {
@@ -89,9 +88,7 @@ public static class ExchangeCalendarImporter
                 activity.SourceId = calendarItem.Id;
                 // Builds "Subject @ Location (cat1,cat2)". The location and category parts are
                 // left out when they are empty.
-                activity.DisplayName = calendarItem.Subject + (!string.IsNullOrEmpty(calendarItem.Location?.DisplayName)
-                                           ? (!string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? " @ " + calendarItem.Location.DisplayName : "")
-                                           : "") +
+                activity.DisplayName = calendarItem.Subject + (!string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? " @ " + calendarItem.Location.DisplayName : "") +
                                        (calendarItem.Categories != null && calendarItem.Categories.Count > 0 ? " (" + string.Join(",", calendarItem.Categories) + ")" : "");
                 var subject = calendarItem.Subject;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(subject);

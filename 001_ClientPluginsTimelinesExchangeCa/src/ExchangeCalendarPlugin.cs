@@ -28,11 +28,9 @@ public class ExchangeCalendarPlugin
         Func<ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel,
         ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
     {
-        TimelineType timelineType;
-
         // More than one instance is allowed, so several mailboxes or accounts can each have their
         // own timeline.
-        timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"))
+        var timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(NameTranslationKey))
             .WithAllowMultipleInstances(true);
         timelineTypeRegistry.RegisterTimeline(timelineType);
         timelineTypeRegistry.RegisterTimelineFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new ExchangeCalendarTimeline(timelineType, "Exchange",

@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	public class Office365Authentication
 	{
 		private readonly Office365Credentials _credentials;
-		private byte[] _token = null;
+		private byte[] _tokenCache = null;
 		private const string TokenV3Format = "MsalV3";
 
 		public Office365Authentication(Office365Credentials globalCredentials)
@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			client.UserTokenCache.SetAfterAccess(OnTokenCacheUpdate);
 			AuthenticationResult authenticationResult = await client.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
 
-			_credentials.SetGlobalCredentials(authenticationResult, _token, TokenV3Format);
+			_credentials.SetGlobalCredentials(authenticationResult, _tokenCache, TokenV3Format);
 		}
 
 		public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -40,7 +40,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			{
 				// Load the persisted cache first, so that the before-access hook has something to
 				// deserialize.
-				_token = _credentials.SerializedTokenCache;
+				_tokenCache = _credentials.SerializedTokenCache;
 				if (shouldAuthenticate)
 				{
 					await AuthenticateAsync(cancellationToken).ConfigureAwait(false);
@@ -62,9 +62,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				// With no stored account, FirstOrDefault yields null and MSAL raises
 				// MsalUiRequiredException, which falls through to interactive sign-in.
 				AuthenticationResult authenticationResult = await client.AcquireTokenSilent(AuthenticationConstants.GraphScopes, result.FirstOrDefault()).ExecuteAsync();
-				_credentials.SetGlobalCredentials(authenticationResult, _token, TokenV3Format);
+				_credentials.SetGlobalCredentials(authenticationResult, _tokenCache, TokenV3Format);
 			}
-			catch (Exception e) when (e is MsalUiRequiredException)
+			catch (MsalUiRequiredException)
 			{
 				await AuthenticateAsync(cancellationToken).ConfigureAwait(false);
 			}
@@ -79,20 +79,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		private void OnTokenCacheUpdateBeforeAccess(TokenCacheNotificationArgs args)
 		{
-			if (_token != null)
+			if (_tokenCache != null)
 			{
 				try
 				{
 					// Tries the MSAL v3 format first and falls back to the ADAL v3 format; if both
 					// fail, the cache stays empty.
-					args.TokenCache.DeserializeMsalV3(_token, false);
+					args.TokenCache.DeserializeMsalV3(_tokenCache, false);
 				}
 				catch (Exception ex)
 				{
 					ApplicationLog.WriteError(ex);
 					try
 					{
-						args.TokenCache.DeserializeAdalV3(_token);
+						args.TokenCache.DeserializeAdalV3(_tokenCache);
 					}
 					catch (Exception ex2)
 					{
@@ -107,7 +107,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			// Re-serialize only on change, so reads don't replace the held bytes.
 			if (args.HasStateChanged)
 			{
-				_token = args.TokenCache.SerializeMsalV3();
+				_tokenCache = args.TokenCache.SerializeMsalV3();
 			}
 		}
 	}

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.IO.Compression;
-using System.Web;
-using System.Text;
-using System.Xaml;
-using System.Collections.Concurrent;
-using System.Reflection.Emit;
-using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
@@ -72,14 +65,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             findItemType.Item = range;
             // Passing null for impersonation, culture, version and time zone leaves those headers
             // out of the request.
-            var response = port.FindItem(new FindItemRequest(
-                (ExchangeImpersonationType)null,
-                (MailboxCultureType)null,
-                (RequestServerVersion)null,
-                (TimeZoneContextType)null,
-                DateTimePrecisionType.Seconds,
-                (ManagementRoleType)null,
-                findItemType));
+            var response = port.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItemType));
 
             // Only the first response message is checked, since the request names a single folder.
             if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
@@ -87,11 +73,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 // The server's response code and message text are carried in the exception so
                 // callers can report the failure.
                 throw new Exception(string.Format(ResourceStrings.GetString(36433),
-                    (response.FindItemResponse1.ResponseMessages.Items[0]).ResponseCode,
-                    (response.FindItemResponse1.ResponseMessages.Items[0]).MessageText));
+                    response.FindItemResponse1.ResponseMessages.Items[0].ResponseCode,
+                    response.FindItemResponse1.ResponseMessages.Items[0].MessageText));
             }
 
-            var array = (ArrayOfRealItemsType)((FindItemResponseMessageType)(response.FindItemResponse1.ResponseMessages.Items[0])).RootFolder.Item;
+            var array = (ArrayOfRealItemsType)((FindItemResponseMessageType)response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
             // The server returns a null Items array when nothing matches the range; an empty array
             // is returned instead.
             if (array.Items == null)
