@@ -37,18 +37,18 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // until every calendar has answered.
             return googleCalendarService
                 .GetCalendarEvents(timelineKey, from, to, calendarIds).Result
-                .SelectMany(CalendarEventGroup =>
+                .SelectMany(calendarEventGroup =>
                 {
                     var startDateShift = globalAppSettings.GetDayStartShift();
                     var calendarGroup = createGroup();
-                    calendarGroup.DisplayName = CalendarEventGroup.Title;
+                    calendarGroup.DisplayName = calendarEventGroup.Title;
                     // The display key equals the title, so two calendars with the same title share
                     // a key.
                     calendarGroup.DisplayKey = calendarGroup.DisplayName;
-                    calendarGroup.Color = CalendarEventGroup.Color;
-                    calendarGroup.SourceId = CalendarEventGroup.Id;
+                    calendarGroup.Color = calendarEventGroup.Color;
+                    calendarGroup.SourceId = calendarEventGroup.Id;
 
-                    return CalendarEventGroup.CalendarEvents
+                    return calendarEventGroup.CalendarEvents
                         .Where(calendarEvent =>
                     {
                         // A timed event that began on or before the range start and ends on or

@@ -75,7 +75,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var calendars = await GoogleApiService.GetCalendarListAsync(calendarService);
 
             // Every entry starts unchecked, leaving calendar selection to the user.
-            return calendars.Items.Select(FromCalendarListEntry).ToArray<GoogleCalendarListItem>();
+            return calendars.Items.Select(FromCalendarListEntry).ToArray();
         }
 
         private GoogleCalendarListItem FromCalendarListEntry(CalendarListEntry entry)

@@ -214,9 +214,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task<bool> AuthorizeAndLoadCalendarAsync(CancellationToken cancellationToken)
         {
-            UserCredential loadedCredential = await googleCalendarService.GetCredentialsAsync(userId,
-                                            cancellationToken);
-            credential = loadedCredential;
+            credential = await googleCalendarService.GetCredentialsAsync(userId, cancellationToken);
 
             return credential != null;
         }
@@ -236,12 +234,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 CalendarList = await googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
                 if (editedTimeline.CalendarsToShow != null)
-                    EnumerableHelper.Each(CalendarList,
-                                          item =>
-                                          {
-                                              if (editedTimeline.CalendarsToShow.Contains(item.Id))
-                                                  item.IsChecked = true;
-                                          });
+                    CalendarList.Each(item =>
+                    {
+                        if (editedTimeline.CalendarsToShow.Contains(item.Id))
+                            item.IsChecked = true;
+                    });
             }
 
             CalendarListVisible = true;
