@@ -34,7 +34,7 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 
         // Read once per enumeration, so every day in the range uses the same shift even if the
         // setting changes midway.
-        var dayStartSettings = globalAppSettings
+        var dayStartShift = globalAppSettings
             .GetSnapshot()
             .GetDayStartShift();
 
@@ -49,9 +49,9 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
                 outlookCalendarTimeline.UseCategories,
                 () => timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
                 () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartSettings),
-                Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartSettings),
-                (TimeSpan)dayStartSettings)
+                date.AsStartDateTime(dayStartShift),
+                date.AsEndDateTime(dayStartShift),
+                dayStartShift)
             .OrderByDescending(a => a.EndTime))
             {
                 yield return activity;

@@ -58,7 +58,7 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
                                     () => timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(outlookCalendarTimeline),
                                     fromLocalTime,
                                     toLocalTime,
-                                    (TimeSpan)globalAppSettings
+                                    globalAppSettings
                                     .GetSnapshot()
                                     .GetDayStartShift()),
                                 [],

@@ -33,7 +33,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 if (value.HasValue)
                     return value.GetValueOrDefault();
 
-                // When nothing is stored, the default is taken from ConstantTable (non-zero means
+                // When nothing is stored, the default is taken from ConstantPool (non-zero means
                 // true) and saved through the setter.
                 return UseCategories = ConstantPool.GetInt(2) != 0;
             }

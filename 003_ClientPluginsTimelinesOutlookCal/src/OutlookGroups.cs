@@ -71,10 +71,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             if (string.IsNullOrEmpty(categories)) { return DefaultGroup; }
             // Only the first comma-separated category counts. For example, "Work, Home" resolves
             // to the group named "Work", and an unknown name falls back to the default group.
-            string g = categories.Split(',').First().Trim();
-            Group firstOrDefault = this.FirstOrDefault(a => a.DisplayName == g);
-            if (firstOrDefault == null) { firstOrDefault = DefaultGroup; }
-            return firstOrDefault;
+            string category = categories.Split(',').First().Trim();
+            Group group = this.FirstOrDefault(a => a.DisplayName == category);
+            if (group == null) { group = DefaultGroup; }
+            return group;
         }
     }
     public static class OutlookCalendarImporter
@@ -236,11 +236,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 outlook = Activator.CreateInstance(t);
                 object ns = outlook.Invoke(ResourceStrings.GetString(34646), BindingFlags.GetProperty);
                 object rootFolders = ns.Invoke(ResourceStrings.GetString(34638), BindingFlags.GetProperty);
-                List<OutlookCalendarFolder> ofcs = new List<OutlookCalendarFolder>();
-                ParseFolders(ofcs, "", rootFolders, 0);
+                List<OutlookCalendarFolder> calendarFolders = new List<OutlookCalendarFolder>();
+                ParseFolders(calendarFolders, "", rootFolders, 0);
                 Marshal.ReleaseComObject(ns);
                 Marshal.ReleaseComObject(rootFolders);
-                return ofcs;
+                return calendarFolders;
             }
             finally { if (outlook != null) { Marshal.ReleaseComObject(outlook); } }
         }
@@ -248,7 +248,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// Walks sibling folders under the parent, adding matching folders with a backslash-joined
         /// path such as "Mailbox\Calendar\Team".
         /// </summary>
-        private static void ParseFolders(List<OutlookCalendarFolder> ofcs, string path, object parent, int depth)
+        private static void ParseFolders(List<OutlookCalendarFolder> calendarFolders, string path, object parent, int depth)
         {
             object item = parent.Invoke(ResourceStrings.GetString(34630), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
             while (item != null)
@@ -260,18 +260,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     if ((int)type == 1)
                     {
                         object entryID = item.Invoke("EntryID", BindingFlags.GetProperty);
-                        ofcs.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(path) ? name.ToString() : path + "\\" + (name == null ? null : name.ToString()), Id = entryID.ToString() });
+                        calendarFolders.Add(new OutlookCalendarFolder { Name = string.IsNullOrEmpty(path) ? name.ToString() : path + "\\" + (name == null ? null : name.ToString()), Id = entryID.ToString() });
                     }
                     object subFolders = item.Invoke("Folders", BindingFlags.GetProperty);
                     // Matching folders are searched at any depth. Other folders are searched only
                     // at depth 0 and 1, which keeps the walk from visiting every deep mail folder.
-                    if ((int)type == 1 || depth <= 1) { ParseFolders(ofcs, string.IsNullOrEmpty(path) ? name.ToString() : path + "\\" + (name == null ? null : name.ToString()), subFolders, depth + 1); }
+                    if ((int)type == 1 || depth <= 1) { ParseFolders(calendarFolders, string.IsNullOrEmpty(path) ? name.ToString() : path + "\\" + (name == null ? null : name.ToString()), subFolders, depth + 1); }
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception e) { ApplicationLog.WriteError(e); }
                 finally { Marshal.ReleaseComObject(item); item = parent.Invoke(ResourceStrings.GetString(34452), BindingFlags.InvokeMethod | BindingFlags.GetProperty); }
             }
-            return;
         }
         /// <summary>
         /// Late-bound call used because the client is reached only through COM automation, with no

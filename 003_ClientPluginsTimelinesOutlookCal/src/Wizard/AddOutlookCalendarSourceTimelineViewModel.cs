@@ -276,7 +276,7 @@ public class AddOutlookCalendarSourceTimelineViewModel
                 () => _timelineEntityFactory.Create<Activity>(timeline),
                 Clock.Now().Date,
                 Clock.Now().AddDays(1).Date,
-                (TimeSpan) _globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+                _globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
 
             // The timeline is added or updated only after the test fetch returned without
             // throwing, so a failing source is never stored.
