@@ -54,16 +54,10 @@ internal sealed class Pair<T0, T1>
 		// The array is larger than the number of members; only the slots filled here are used by
 		// the format string.
 		object[] array = new object[ConstantPool.GetInt(4)];
-		object[] array2 = array;
-		int num = ConstantPool.GetInt(0);
-		T0 val = _first;
 		// A null member stays null in the argument array, which string.Format renders as an empty
 		// string.
-		array2[num] = ((val == null) ? null : val.ToString());
-		object[] array3 = array;
-		int num2 = ConstantPool.GetInt(1);
-		T1 val2 = _second;
-		array3[num2] = ((val2 == null) ? null : val2.ToString());
+		array[ConstantPool.GetInt(0)] = _first?.ToString();
+		array[ConstantPool.GetInt(1)] = _second?.ToString();
 		return string.Format(null, format, array);
 	}
 }

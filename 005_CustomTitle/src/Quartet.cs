@@ -66,22 +66,10 @@ internal sealed class Quartet<T0, T1, T2, T3>
 		// The array is larger than four; the members go to the specific slots the format string
 		// expects, not to consecutive ones.
 		object[] array = new object[ConstantPool.GetInt(6)];
-		object[] array2 = array;
-		int num = ConstantPool.GetInt(0);
-		T0 val = _first;
-		array2[num] = ((val == null) ? null : val.ToString());
-		object[] array3 = array;
-		int num2 = ConstantPool.GetInt(1);
-		T1 val2 = _second;
-		array3[num2] = ((val2 == null) ? null : val2.ToString());
-		object[] array4 = array;
-		int num3 = ConstantPool.GetInt(4);
-		T2 val3 = _third;
-		array4[num3] = ((val3 == null) ? null : val3.ToString());
-		object[] array5 = array;
-		int num4 = ConstantPool.GetInt(7);
-		T3 val4 = _fourth;
-		array5[num4] = ((val4 == null) ? null : val4.ToString());
+		array[ConstantPool.GetInt(0)] = _first?.ToString();
+		array[ConstantPool.GetInt(1)] = _second?.ToString();
+		array[ConstantPool.GetInt(4)] = _third?.ToString();
+		array[ConstantPool.GetInt(7)] = _fourth?.ToString();
 		return string.Format(null, format, array);
 	}
 }
