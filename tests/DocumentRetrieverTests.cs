@@ -26,8 +26,8 @@ public class DocumentRetrieverTests
 	public void MsProjectServesTheKeptDocumentOnlyWhenTheCallFailedWithRpcCallFailed()
 	{
 		var retriever = new MsProjectRetriever();
-		var names = (Dictionary<string, DocumentInfo>)typeof(MsProjectRetriever).GetField("_names", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(retriever)!;
-		names["Plan.mpp - Project"] = new DocumentInfo { DocumentName = "/plans/Plan.mpp" };
+		var documents = (Dictionary<string, DocumentInfo>)typeof(MsProjectRetriever).GetField("_documents", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(retriever)!;
+		documents["Plan.mpp - Project"] = new DocumentInfo { DocumentName = "/plans/Plan.mpp" };
 
 		// Project not running is no busy Project: the kept document is not served for it.
 		Assert.Throws<COMException>(() => retriever.GetDocument(App("MSPROJ", "Plan.mpp - Project")));
